@@ -56,3 +56,12 @@ internal static class LauncherFeed
         return JsonSerializer.Serialize(new { ok = true, notes = "valid feed, HTML, foreign host, wrong installer filename, checksum and version validation" });
     }
 }
+
+internal static class Program
+{
+    internal static int Main(string[] args)
+    {
+        if (args is ["--self-test", ..]) { Console.WriteLine(LauncherFeed.SelfTest()); return 0; }
+        return 0;
+    }
+}
