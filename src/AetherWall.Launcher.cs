@@ -1,14 +1,18 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Themes.Fluent;
 using Microsoft.Win32;
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 namespace AetherWall.Launcher;
 
 internal sealed class ReleaseManifest
@@ -40,6 +44,19 @@ internal static class LauncherFeed
         return manifest;
     }
 
+    // Tries the addresses in order; one that can't be read passes on to the next, the last one's
+    // error comes out. A body that Validate refuses is final.
+    internal static async Task<ReleaseManifest> FetchAsync(params string[] urls)
+    {
+        using var http = new HttpClient();
+        for (var i = 0; ; i++)
+        {
+            string json;
+            try { json = await http.GetStringAsync(urls[i]); } catch (HttpRequestException) when (i < urls.Length - 1) { continue; }
+            return Validate(json);
+        }
+    }
+
     internal static string SelfTest()
     {
         var valid = "{\"version\":\"0.13.6\",\"setupUrl\":\"https://vendor.example/soft/aetherwall/downloads/AetherWall-0.13.6-Setup-x64.exe\",\"setupSha256\":\"" + new string('a', 64) + "\"}";
@@ -59,9 +76,37 @@ internal static class LauncherFeed
 
 internal static class Program
 {
+    [STAThread]
     internal static int Main(string[] args)
     {
         if (args is ["--self-test", ..]) { Console.WriteLine(LauncherFeed.SelfTest()); return 0; }
-        return 0;
+        return AppBuilder.Configure<App>().UsePlatformDetect().StartWithClassicDesktopLifetime(args);
+    }
+}
+
+internal sealed class App : Application
+{
+    public override void Initialize() => Styles.Add(new FluentTheme());
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop) desktop.MainWindow = new LauncherWindow();
+        base.OnFrameworkInitializationCompleted();
+    }
+}
+
+internal sealed class LauncherWindow : Window
+{
+    public LauncherWindow()
+    {
+        Title = "AetherWall";
+        Width = 480; Height = 320;
+        var status = new TextBlock { Text = "Sprawdzanie najnowszej wersji...", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(16), VerticalAlignment = VerticalAlignment.Center };
+        Content = status;
+        Opened += async (_, _) =>
+        {
+            try { var manifest = await LauncherFeed.FetchAsync(Environment.GetEnvironmentVariable("AETHERWALL_FEED") ?? LauncherFeed.Url, LauncherFeed.LegacyUrl); status.Text = "Najnowsza wersja: " + manifest.Version + "\n\n" + manifest.Notes; }
+            catch (Exception e) { status.Text = e.Message; }
+        };
     }
 }
